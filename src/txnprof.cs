@@ -117,10 +117,10 @@ namespace InSiteTransactionProfiler {
 				// The log must hold at least one CDO.
 				int cdoCount = this.Count - 1;
 				int execcount;
-				// If the last CDO has no execs, the previous CDO is used instead. That CDO is
-				// assumed to have at least one exec.
+				// If the last CDO has no execs, the previous CDO's last exec is used instead. That
+				// CDO is assumed to have at least one exec.
 				if( this[cdoCount].execs.Count == 0 ) {
-					execcount = 0;
+					execcount = this[cdoCount - 1].execs.Count - 1;
 					cdoCount--;
 				} else {
 					execcount = this[cdoCount].execs.Count - 1;
@@ -339,7 +339,7 @@ namespace InSiteTransactionProfiler {
 				sw.Close();
 			}
 
-			System.Diagnostics.Process.Start("txnprof.html");
+			System.Diagnostics.Process.Start(new ProcessStartInfo("txnprof.html") { UseShellExecute = true });
 			return 0;
 		}
 
@@ -406,10 +406,9 @@ namespace InSiteTransactionProfiler {
 				// Trim Time_and_PID
 				dt = To_DateTime(line_in.Substring(0, line_in.IndexOf('\t')));
 				// The process ID starts at fixed column 19 and runs to the next tab. The message
-				// text always starts at column 24, so a process ID wider than the column layout
-				// allows would shift the text.
+				// text starts right after that tab.
 				pcs_id = Int32.Parse(line_in.Substring(19, line_in.IndexOf('\t', 19) -19));
-				return line_in.Substring(24);
+				return line_in.Substring(line_in.IndexOf('\t', 19) + 1);
 			}
 		}
 
@@ -433,9 +432,9 @@ namespace InSiteTransactionProfiler {
 		}
 
 		private static String milsecDateTime(DateTime dt) {
-			// Format "u" carries no fraction, so the milliseconds are appended without zero
-			// padding. For example, 5 ms prints as ".5", not ".005".
-			return String.Format("{0}.{1}", dt.ToString("u"), dt.Millisecond);
+			// Format "u" carries no fraction, so the milliseconds are appended as three digits.
+			// For example, 5 ms prints as ".005".
+			return String.Format("{0}.{1:000}", dt.ToString("u"), dt.Millisecond);
 		}
 
 
@@ -446,7 +445,7 @@ namespace InSiteTransactionProfiler {
 		}
 
 		// private member
-		private static TimeSpan utc_span = DateTime.Now - DateTime.UtcNow;
+		private static TimeSpan utc_span = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 		private static InSiteTxnLog g_CDOs = new InSiteTxnLog();
 
 		//regular expression
@@ -455,22 +454,22 @@ namespace InSiteTransactionProfiler {
 		/// <summary>
 		/// Depth: 3  CDO MfrActionCode_MV Event: FieldChanged
 		/// </summary>
-		private static Regex reCDOEvent = new Regex(@"Depth: (?<depth>\w+) CDO:? (?<cdo>\w+) Event: (?<event>\w+)", matchOpt);
+		private static Regex reCDOEvent = new Regex(@"Depth: (?<depth>\w+)\s+CDO:? (?<cdo>\w+) Event: (?<event>\w+)", matchOpt);
 
 		/// <summary>
 		/// Depth: 2  CDO: VMSn Perform: Close
 		/// </summary>
-		private static Regex reCDOPerform = new Regex(@"Depth: (?<depth>\w+) CDO: (?<cdo>\w+) Perform: (?<perform>\w+)", matchOpt);
+		private static Regex reCDOPerform = new Regex(@"Depth: (?<depth>\w+)\s+CDO: (?<cdo>\w+) Perform: (?<perform>\w+)", matchOpt);
 
 		/// <summary>
 		/// Depth: 2  CDO: OpMfgTerms Field: Restrictions Event: FieldChanged
 		/// </summary>
-		private static Regex reCDOFieldEvent = new Regex(@"Depth: (?<depth>\w+) CDO: (?<cdo>\w+) Field: (?<field>\w+) Event: (?<event>\w+)", matchOpt);
+		private static Regex reCDOFieldEvent = new Regex(@"Depth: (?<depth>\w+)\s+CDO: (?<cdo>\w+) Field: (?<field>\w+) Event: (?<event>\w+)", matchOpt);
 
 		/// <summary>
 		/// Exec: Camstar.Rst.Exec.1
 		/// </summary>
-		private static Regex reExec = new Regex(@"Exec: Camstar.(?<exec>\w+).1", matchOpt);
+		private static Regex reExec = new Regex(@"Exec: Camstar.(?<exec>[\w.]+).1", matchOpt);
 
 		/// <summary>
 		/// Name: RestrictionCode Value: OpMfg
