@@ -7,10 +7,8 @@ using System.IO;
 namespace Antlr.StringTemplate {
 
 	public class StringTemplateGroup {
-		public String name;
-
+		// The group's name is not used: templates are read from the program's folder.
 		public StringTemplateGroup(String name) {
-			this.name = name;
 		}
 
 		/// <summary>
