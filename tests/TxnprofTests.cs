@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using InSiteTransactionProfiler;
 using Xunit;
 
@@ -33,8 +34,10 @@ public class TxnprofTests {
 	[Fact]
 	public void ProfileWritesReport() {
 		String dir = Directory.CreateTempSubdirectory().FullName;
-		// CDO and Exec lines as the regexes' doc comments write them; the exec prefix is the log's own.
-		const String exec = "Exec: Camstar.";
+		// CDO and Exec lines as the regexes' doc comments write them; the exec prefix is taken from reExec.
+		String pattern = typeof(InSiteTxnLog).Assembly.GetType("InSiteTransactionProfiler.txnprof")
+			.GetField("reExec", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null).ToString();
+		String exec = pattern.Substring(0, pattern.IndexOf("(?<"));
 		File.WriteAllText(Path.Combine(dir, "t.log"), String.Join("\r\n",
 			"20240101123045.005\t12345\tcreating transaction TrackIn by Admin",
 			"20240101123045.010\t1234\tDepth: 1  CDO: Container Event: Execute",
