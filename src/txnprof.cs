@@ -120,11 +120,9 @@ namespace InSiteTransactionProfiler {
 				// If the last CDO has no execs, the previous CDO's last exec is used instead. That
 				// CDO is assumed to have at least one exec.
 				if( this[cdoCount].execs.Count == 0 ) {
-					execcount = this[cdoCount - 1].execs.Count - 1;
 					cdoCount--;
-				} else {
-					execcount = this[cdoCount].execs.Count - 1;
 				}
+				execcount = this[cdoCount].execs.Count - 1;
 				// The last exec's start time stands in for the end time, because execs carry no
 				// end time of their own.
 				return this[cdoCount].execs[execcount].startTime;
