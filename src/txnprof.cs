@@ -115,17 +115,17 @@ namespace InSiteTransactionProfiler {
 		public DateTime LastCDOEndTime {
 			get {
 				// The log must hold at least one CDO.
-				int cdoCount = this.Count - 1;
-				int execcount;
+				int cdoIndex = this.Count - 1;
+				int execIndex;
 				// If the last CDO has no execs, the previous CDO's last exec is used instead. That
 				// CDO is assumed to have at least one exec.
-				if( this[cdoCount].execs.Count == 0 ) {
-					cdoCount--;
+				if( this[cdoIndex].execs.Count == 0 ) {
+					cdoIndex--;
 				}
-				execcount = this[cdoCount].execs.Count - 1;
+				execIndex = this[cdoIndex].execs.Count - 1;
 				// The last exec's start time stands in for the end time, because execs carry no
 				// end time of their own.
-				return this[cdoCount].execs[execcount].startTime;
+				return this[cdoIndex].execs[execIndex].startTime;
 			}
 		}
 	}
