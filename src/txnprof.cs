@@ -117,11 +117,13 @@ namespace InSiteTransactionProfiler {
 				// The log must hold at least one CDO.
 				int cdoIndex = this.Count - 1;
 				int execIndex;
-				// If the last CDO has no execs, the previous CDO's last exec is used instead. That
-				// CDO is assumed to have at least one exec.
-				if( this[cdoIndex].execs.Count == 0 ) {
+				// CDOs without execs at the end are stepped back over to the last CDO that has
+				// one. With no exec at all, the last CDO's start time is used.
+				while( cdoIndex >= 0 && this[cdoIndex].execs.Count == 0 ) {
 					cdoIndex--;
 				}
+				if( cdoIndex < 0 )
+					return this[this.Count - 1].startTime;
 				execIndex = this[cdoIndex].execs.Count - 1;
 				// The last exec's start time stands in for the end time, because execs carry no
 				// end time of their own.

@@ -78,5 +78,11 @@ public class TxnprofTests {
 		Assert.Equal(390, log.LastCDOEndTime.Millisecond);
 		log.Add(new CDOPerform("Close", new DateTime(2024, 1, 1, 0, 0, 0, 500), 1, 2, "VMSn"));
 		Assert.Equal(390, log.LastCDOEndTime.Millisecond);
+		log.Add(new CDOPerform("Open", new DateTime(2024, 1, 1, 0, 0, 0, 600), 1, 3, "VMSn"));
+		Assert.Equal(390, log.LastCDOEndTime.Millisecond);
+		// Without any exec, the last CDO's start time.
+		InSiteTxnLog noExecs = new InSiteTxnLog();
+		noExecs.Add(new CDOPerform("Close", new DateTime(2024, 1, 1, 0, 0, 0, 500), 1, 1, "VMSn"));
+		Assert.Equal(500, noExecs.LastCDOEndTime.Millisecond);
 	}
 }
